@@ -1,0 +1,62 @@
+/*
+ * Registers gRPC clients in the service collection. AddGrpc hands a builder wrapping the
+ * collection to a callback, where AddClient registers a singleton holder. The holder's factory
+ * configures a GrpcClientBuilder, builds the invoker and constructs the client, and a separate
+ * TClient registration reads the client from that holder.
+ */
+using System;
+using Microsoft.Extensions.DependencyInjection;
+using Moonlit.DependencyInjection;
+
+namespace Moonlit.GrpdExtensions;
+
+
+public interface IGrpcBuilder
+{
+    IServiceCollection Services { get; set; }
+}
+
+
+internal class RgpcClientHolder<TClient>: ISingletonDependency, IDisposable
+{
+    public void Dispose()
+    {
+    }
+
+    public TClient Handler { get; internal set; }
+}
+ 
+public static class ServiceDependencyExtensions
+{
+    public static IGrpcBuilder AddClient<TClient>(this IGrpcBuilder grpcBuilder,Action<GrpcClientBuilder> configure)
+    {
+        grpcBuilder.Services.AddSingleton(typeof(RgpcClientHolder<TClient>), (s) =>
+        {
+            var builder = s.GetService<GrpcClientBuilder>();
+            configure(builder);
+            var channel = builder.BuildChannel();
+            // TClient needs a public constructor that takes a single CallInvoker, as generated
+            // gRPC clients have; otherwise creation fails the first time the client is resolved.
+            var client = (TClient)Activator.CreateInstance(typeof(TClient), channel);
+            return new RgpcClientHolder<TClient>()
+            {
+                Handler = client
+            };
+        });
+        grpcBuilder.Services.AddSingleton(typeof(TClient), (s) =>
+        {
+            return s.GetRequiredService<RgpcClientHolder<TClient>>().Handler;
+        });
+        return grpcBuilder;
+    }
+
+    public static IServiceCollection AddGrpc(this IServiceCollection services, Action<IGrpcBuilder> configure)
+    {
+        configure(new GrpcBuilder()
+        {
+            Services = services
+        });
+        return services;
+    }
+
+}
