@@ -52,6 +52,7 @@ public static class ServiceDependencyExtensions
 
     public static IServiceCollection AddGrpc(this IServiceCollection services, Action<IGrpcBuilder> configure)
     {
+        services.AddTransient<GrpcClientBuilder>();
         configure(new GrpcBuilder()
         {
             Services = services

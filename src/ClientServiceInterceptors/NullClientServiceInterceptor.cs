@@ -1,6 +1,5 @@
 /*
- * Converts the server's not-found signal back into a default result on blocking unary calls. The
- * outer type declares only Order, and the nested interceptor does the conversion.
+ * Converts the server's not-found signal back into a default result on blocking unary calls.
  */
 using Grpc.Core.Interceptors;
 using Grpc.Core;
@@ -10,19 +9,16 @@ namespace Moonlit.GrpdExtensions.ClientServiceInterceptors;
 public class NullClientServiceInterceptor: Interceptor,IClientServiceInterceptor
 {
 
-    internal class NullServerServiceInterceptor: Interceptor
+    public override TResponse BlockingUnaryCall<TRequest, TResponse>(TRequest request,
+        ClientInterceptorContext<TRequest, TResponse> context, BlockingUnaryCallContinuation<TRequest, TResponse> continuation)
     {
-        public override TResponse BlockingUnaryCall<TRequest, TResponse>(TRequest request,
-            ClientInterceptorContext<TRequest, TResponse> context, BlockingUnaryCallContinuation<TRequest, TResponse> continuation)
+        try
         {
-            try
-            {
-                return base.BlockingUnaryCall(request, context, continuation);
-            }
-            catch (RpcException e) when (e.StatusCode == StatusCode.NotFound && e.Status.Detail=="entity not found")
-            {
-                return default;
-            }
+            return base.BlockingUnaryCall(request, context, continuation);
+        }
+        catch (RpcException e) when (e.StatusCode == StatusCode.NotFound && e.Status.Detail=="entity not found")
+        {
+            return default;
         }
     }
 

@@ -17,7 +17,7 @@ internal class NullServerServiceInterceptor: Interceptor,IServerServiceIntercept
 
         if (result == null)
         {
-            // The detail text must stay equal to the string the client-side nested interceptor
+            // The detail text must stay equal to the string NullClientServiceInterceptor
             // matches, or clients will see this error instead of a default result.
             throw new RpcException(new Status(StatusCode.NotFound, "entity not found"));
         }
