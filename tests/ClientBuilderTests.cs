@@ -50,10 +50,10 @@ public class ClientBuilderTests
     public void ReturnNullTurnsEntityNotFoundIntoNull()
     {
         using var server = new TestServer(s => s.EnableAllFeature());
-
-        Assert.Null(server.Client(c => c.EnableReturnNull()).Call("null"));
-        Assert.Null(server.Client(c => c.EnableAllFeature()).Call("null"));
         var client = server.Client(c => c.EnableReturnNull());
+
+        Assert.Null(client.Call("null"));
+        Assert.Null(server.Client(c => c.EnableAllFeature()).Call("null"));
         Assert.Equal((StatusCode.NotFound, "no such row"), TestServer.Rejected(() => client.Call("missing")));
     }
 }
