@@ -17,6 +17,7 @@ public class GrpcClientBuilder: ITransientDependency
 {
     private string _address;
     private List<Interceptor> _intercepters = new();
+    internal Channel Channel { get; private set; }
 
     public GrpcClientBuilder Connect(string address)
     {
@@ -48,6 +49,7 @@ public class GrpcClientBuilder: ITransientDependency
         }
 
         var channel = new Channel(_address, ChannelCredentials.Insecure);
+        Channel = channel;
         // Interceptors not marked IClientServiceInterceptor are dropped, and OrderBy is stable, so
         // duplicates from repeated Enable calls keep their insertion order.
         var ilist=_intercepters.OfType<IClientServiceInterceptor>()

@@ -2,9 +2,10 @@
  * Registers gRPC clients in the service collection. AddGrpc hands a builder wrapping the
  * collection to a callback, where AddClient registers a singleton holder. The holder's factory
  * configures a GrpcClientBuilder, builds the invoker and constructs the client, and a separate
- * TClient registration reads the client from that holder.
+ * TClient registration reads the client from that holder. Disposing the holder shuts its channel down.
  */
 using System;
+using Grpc.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Moonlit.DependencyInjection;
 
@@ -21,9 +22,11 @@ internal class RgpcClientHolder<TClient>: ISingletonDependency, IDisposable
 {
     public void Dispose()
     {
+        Channel?.ShutdownAsync().Wait();
     }
 
     public TClient Handler { get; internal set; }
+    internal Channel Channel { get; set; }
 }
  
 public static class ServiceDependencyExtensions
@@ -40,7 +43,8 @@ public static class ServiceDependencyExtensions
             var client = (TClient)Activator.CreateInstance(typeof(TClient), channel);
             return new RgpcClientHolder<TClient>()
             {
-                Handler = client
+                Handler = client,
+                Channel = builder.Channel
             };
         });
         grpcBuilder.Services.AddSingleton(typeof(TClient), (s) =>
