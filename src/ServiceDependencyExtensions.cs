@@ -18,7 +18,7 @@ public interface IGrpcBuilder
 }
 
 
-internal class RgpcClientHolder<TClient>: ISingletonDependency, IDisposable
+internal class GrpcClientHolder<TClient>: ISingletonDependency, IDisposable
 {
     public void Dispose()
     {
@@ -33,7 +33,7 @@ public static class ServiceDependencyExtensions
 {
     public static IGrpcBuilder AddClient<TClient>(this IGrpcBuilder grpcBuilder,Action<GrpcClientBuilder> configure)
     {
-        grpcBuilder.Services.AddSingleton(typeof(RgpcClientHolder<TClient>), (s) =>
+        grpcBuilder.Services.AddSingleton(typeof(GrpcClientHolder<TClient>), (s) =>
         {
             var builder = s.GetService<GrpcClientBuilder>();
             configure(builder);
@@ -41,7 +41,7 @@ public static class ServiceDependencyExtensions
             // TClient needs a public constructor that takes a single CallInvoker, as generated
             // gRPC clients have; otherwise creation fails the first time the client is resolved.
             var client = (TClient)Activator.CreateInstance(typeof(TClient), channel);
-            return new RgpcClientHolder<TClient>()
+            return new GrpcClientHolder<TClient>()
             {
                 Handler = client,
                 Channel = builder.Channel
@@ -49,7 +49,7 @@ public static class ServiceDependencyExtensions
         });
         grpcBuilder.Services.AddSingleton(typeof(TClient), (s) =>
         {
-            return s.GetRequiredService<RgpcClientHolder<TClient>>().Handler;
+            return s.GetRequiredService<GrpcClientHolder<TClient>>().Handler;
         });
         return grpcBuilder;
     }
