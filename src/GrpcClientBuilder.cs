@@ -16,7 +16,7 @@ namespace Moonlit.GrpdExtensions;
 public class GrpcClientBuilder: ITransientDependency
 {
     private string _address;
-    private List<Interceptor> _intercepters = new();
+    private List<Interceptor> _interceptors = new();
     internal Channel Channel { get; private set; }
 
     public GrpcClientBuilder Connect(string address)
@@ -26,7 +26,7 @@ public class GrpcClientBuilder: ITransientDependency
     }
     public GrpcClientBuilder EnableReturnNull()
     {
-        _intercepters.Add(new NullClientServiceInterceptor());
+        _interceptors.Add(new NullClientServiceInterceptor());
         return this;
     }
     public GrpcClientBuilder EnableAllFeature()
@@ -37,7 +37,7 @@ public class GrpcClientBuilder: ITransientDependency
     }
     public GrpcClientBuilder EnableHandleException()
     {
-        _intercepters.Add(new HandleClientServiceExceptionInterceptor());
+        _interceptors.Add(new HandleClientServiceExceptionInterceptor());
         return this;
     }
 
@@ -52,15 +52,15 @@ public class GrpcClientBuilder: ITransientDependency
         Channel = channel;
         // Interceptors not marked IClientServiceInterceptor are dropped, and OrderBy is stable, so
         // duplicates from repeated Enable calls keep their insertion order.
-        var ilist=_intercepters.OfType<IClientServiceInterceptor>()
+        var interceptors=_interceptors.OfType<IClientServiceInterceptor>()
             .OrderBy(x=>x.Order).Cast<Interceptor>().ToList();
-        if (ilist.Count==0)
+        if (interceptors.Count==0)
         {
             return channel.Intercept((x) => x);
         }
 
         CallInvoker callInvoker = null;
-        foreach (var i in ilist)
+        foreach (var i in interceptors)
         {
             // Each Intercept wraps the previous invoker, so the last one applied is outermost and
             // sees the call first; with Orders 50 and 100, the one with Order 100 is outermost.

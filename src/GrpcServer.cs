@@ -37,8 +37,8 @@ public class GrpcServerBuilder : ITransientDependency
     {
         if (address == "*")
         {
-            var x =Dns.GetHostEntry(Dns.GetHostName());
-            foreach (var i in x.AddressList
+            var hostEntry =Dns.GetHostEntry(Dns.GetHostName());
+            foreach (var i in hostEntry.AddressList
                 .Where(x=>x.AddressFamily==AddressFamily.InterNetwork).Select(x=>new BindingParamInfo()
                 {
                     IPAddress = x.ToString(),
@@ -69,9 +69,9 @@ public class GrpcServerBuilder : ITransientDependency
     {
         // The builder is recorded before it is returned, so the caller configures it in place and
         // Build picks up whatever state it has by then.
-        GrpcServerServiceBuilder x = new GrpcServerServiceBuilder(_loggerFactory,ssd);
-        this._serverServiceBuilders.Add(x);
-        return x;
+        GrpcServerServiceBuilder serviceBuilder = new GrpcServerServiceBuilder(_loggerFactory,ssd);
+        this._serverServiceBuilders.Add(serviceBuilder);
+        return serviceBuilder;
     }
     public Server Build()
     {
@@ -125,13 +125,13 @@ public class GrpcServerServiceBuilder
     /// </summary>
     internal ServerServiceDefinition Build()
     {
-        ServerServiceDefinition x = _serverServiceDefinition;
+        ServerServiceDefinition definition = _serverServiceDefinition;
         foreach (var i in _interceptors.OfType<IServerServiceInterceptor>()
                      .OrderBy(x=>x.Order))
         {
-            x=x.Intercept((Interceptor)i);
+            definition=definition.Intercept((Interceptor)i);
         }
 
-        return x;
+        return definition;
     }
 }

@@ -37,10 +37,10 @@ public static class ServiceDependencyExtensions
         {
             var builder = s.GetService<GrpcClientBuilder>();
             configure(builder);
-            var channel = builder.BuildChannel();
+            var callInvoker = builder.BuildChannel();
             // TClient needs a public constructor that takes a single CallInvoker, as generated
             // gRPC clients have; otherwise creation fails the first time the client is resolved.
-            var client = (TClient)Activator.CreateInstance(typeof(TClient), channel);
+            var client = (TClient)Activator.CreateInstance(typeof(TClient), callInvoker);
             return new GrpcClientHolder<TClient>()
             {
                 Handler = client,
