@@ -45,7 +45,7 @@ public class GrpcClientBuilder: ITransientDependency
     {
         if (string.IsNullOrEmpty(_address))
         {
-            throw new MoonlitValidationException($"请先调用 Connection 方法");
+            throw new MoonlitValidationException("请先调用 Connection 方法");
         }
 
         var channel = new Channel(_address, ChannelCredentials.Insecure);
@@ -66,6 +66,6 @@ public class GrpcClientBuilder: ITransientDependency
             // sees the call first; with Orders 50 and 100, the one with Order 100 is outermost.
             callInvoker = callInvoker == null ? channel.Intercept(i) : callInvoker.Intercept(i);
         }
-        return callInvoker!;
+        return callInvoker;
     }
 }

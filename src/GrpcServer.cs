@@ -78,8 +78,7 @@ public class GrpcServerBuilder : ITransientDependency
         var server = new Server();
         foreach (var i in _serverServiceBuilders)
         {
-            var s=i.Build();
-            server.Services.Add(s);
+            server.Services.Add(i.Build());
         }
         // Every endpoint shares one credentials value and falls back to insecure when none is set.
         foreach (var i in _listenAddresses.Select(x=>new ServerPort(x.IPAddress,x.Port,_serverCredentials ?? ServerCredentials.Insecure)).ToList())

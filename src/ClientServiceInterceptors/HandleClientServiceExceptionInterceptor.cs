@@ -25,9 +25,7 @@ public class HandleClientServiceExceptionInterceptor: Interceptor,IClientService
         {
             // InvalidArgument is what the server interceptor sends for a validation failure, so
             // its detail is rethrown as the same exception type.
-            var x=e.Status;
-
-            throw new MoonlitValidationException(x.Detail);
+            throw new MoonlitValidationException(e.Status.Detail);
         }
         catch (RpcException e) when(e.StatusCode==StatusCode.Internal)
         {
