@@ -1,5 +1,5 @@
 /*
- * Jobs 4 to 6: GrpcClientBuilder's invoker, and what its interceptors make of the server's statuses.
+ * GrpcClientBuilder's invoker, and what its interceptors make of the server's statuses.
  */
 using System;
 using System.IO;
@@ -17,7 +17,7 @@ public class ClientBuilderTests
         Assert.Equal("请先调用 Connection 方法", missing.Message);
 
         using var server = new TestServer(s => { });
-        Assert.Equal("hello job4", server.Client(c => c).Call("job4"));
+        Assert.Equal("hello client", server.Client(c => c).Call("client"));
     }
 
     [Fact]
@@ -30,7 +30,7 @@ public class ClientBuilderTests
         Console.SetOut(printed);
         try
         {
-            Assert.Equal("hello job5", client.Call("job5"));
+            Assert.Equal("hello client", client.Call("client"));
         }
         finally
         {

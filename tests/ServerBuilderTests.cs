@@ -1,5 +1,5 @@
 /*
- * Jobs 1 to 3: GrpcServerBuilder's server, and what its interceptors send a plain client.
+ * GrpcServerBuilder's server, and what its interceptors send a plain client.
  */
 using System.Linq;
 using System.Net;
@@ -18,7 +18,7 @@ public class ServerBuilderTests
         var client = server.Client(c => c);
 
         Assert.Equal("127.0.0.1", server.Server.Ports.Single().Host);
-        Assert.Equal("hello job1", client.Call("job1"));
+        Assert.Equal("hello server", client.Call("server"));
         Assert.Equal(StatusCode.NotFound, Assert.Throws<RpcException>(() => client.Call("null")).StatusCode);
     }
 
@@ -39,7 +39,7 @@ public class ServerBuilderTests
         using var server = new TestServer(s => s.EnableHandleException());
         var client = server.Client(c => c);
 
-        Assert.Equal("hello job2", client.Call("job2"));
+        Assert.Equal("hello server", client.Call("server"));
         Assert.Contains("call /test.Echo/Echo ", server.LogLines);
         Assert.Equal((StatusCode.InvalidArgument, "key is required"), TestServer.Rejected(() => client.Call("")));
         Assert.Equal((StatusCode.PermissionDenied, "denied here"), TestServer.Rejected(() => client.Call("denied")));
@@ -54,6 +54,6 @@ public class ServerBuilderTests
         var client = server.Client(c => c);
 
         Assert.Equal((StatusCode.NotFound, "entity not found"), TestServer.Rejected(() => client.Call("null")));
-        Assert.Equal("hello job3", client.Call("job3"));
+        Assert.Equal("hello server", client.Call("server"));
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Job 7: a client registered with AddGrpc and AddClient resolves as one singleton that calls the server.
+ * A client registered with AddGrpc and AddClient resolves as one singleton that calls the server.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -19,7 +19,7 @@ public class ServiceDependencyTests
         var client = provider.GetRequiredService<EchoClient>();
 
         Assert.Same(client, provider.GetRequiredService<EchoClient>());
-        Assert.Equal("hello job7", client.Call("job7"));
+        Assert.Equal("hello client", client.Call("client"));
         Assert.Null(client.Call("null"));
     }
 }
